@@ -1,0 +1,7 @@
+namespace EvtaBex.AsyncProcessor.Utility {
+    internal enum LogEntryType {
+        Error,
+        Information,
+        Warning
+    }
+}

@@ -1,0 +1,57 @@
+using BrockAllen.MembershipReboot;
+using VelroLor.Membership.Core.Configuration;
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+
+namespace VelroLor.Membership.Core.Utility
+{
+    public class TwilloSmsEventHandler : SmsEventHandler
+    {
+        #region Properties
+
+        private string Url => string.Format(Settings.Instance.TwilloUrTemplate, Settings.Instance.TwilloSid);
+        private string BasicAuthToken
+        {
+            get
+            {
+                var pair = $"{Settings.Instance.TwilloSid}:{Settings.Instance.TwilloToken}";
+                var bytes = Encoding.UTF8.GetBytes(pair);
+                var pair64 = Convert.ToBase64String(bytes);
+                return pair64;
+            }
+        }
+        #endregion
+
+        public TwilloSmsEventHandler(ApplicationInformation appInfo) : base(new SmsMessageFormatter(appInfo))
+        {
+        }
+        #region Methods
+
+        private HttpContent GetBody(Message msg)
+        {
+            var pairs = new[]
+            {
+                new KeyValuePair<string, string>("From", Settings.Instance.TwilloFromPhone),
+                new KeyValuePair<string, string>("To", msg.To),
+                new KeyValuePair<string, string>("Body", msg.Body)
+            };
+            return new FormUrlEncodedContent(pairs);
+        }
+
+        protected override void SendSms(Message message)
+        {
+            if (!string.IsNullOrWhiteSpace(Settings.Instance.TwilloSid))
+            {
+                var client = new HttpClient();
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", BasicAuthToken);
+                var response = client.PostAsync(Url, GetBody(message)).Result;
+                response.EnsureSuccessStatusCode();
+            }
+        }
+    }
+    #endregion 
+
+}
