@@ -1,8 +1,8 @@
 using VelroLor.Messaging.Core.Configuration;
 using VelroLor.Messaging.Core.Implementation;
 using VelroLor.Messaging.Core.Utility;
-using VelroLor.Framework.Application;
-using VelroLor.Framework.Text;
+using EvtaBex.Framework.Application;
+using EvtaBex.Framework.Text;
 using System;
 using System.Net.Mail;
 

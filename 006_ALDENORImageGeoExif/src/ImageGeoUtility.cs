@@ -21,10 +21,12 @@ namespace ALDENOR.ImageGeoExif
             // Convert Base64 representation back to bytes format
             byte[] imageBytes = Convert.FromBase64String(base64Image);
 
-            // Access EXIF data
-            using (MemoryStream stream = new MemoryStream(imageBytes))
+            // Access EXIF data (Mono's libgdiplus reads EXIF property items only from a file path, not from a stream)
+            string imagePath = Path.GetTempFileName();
+            File.WriteAllBytes(imagePath, imageBytes);
+            try
             {
-                using (Bitmap image = new Bitmap(stream))
+                using (Bitmap image = new Bitmap(imagePath))
                 {
                     PropertyItem latitudePropertyItem       = image.PropertyItems.FirstOrDefault(propertyItem => propertyItem.Id == EXIF_Latitude_Id);
                     PropertyItem latitudeRefPropertyItem    = image.PropertyItems.FirstOrDefault(propertyItem => propertyItem.Id == EXIF_LatitudeRef_Id);
@@ -44,6 +46,10 @@ namespace ALDENOR.ImageGeoExif
                         return location;
                     }
                 }
+            }
+            finally
+            {
+                File.Delete(imagePath);
             }
 
             return null;

@@ -80,6 +80,11 @@ namespace EvtaBex.AsyncProcessor.Processor
 
                     systemDateElement.Value = DateTime.Now.ToString("MM/dd/yyyy");
                 }
+                else
+                {
+                    // Nothing to save: Mono's Save(Modified) drops an unmodified appSettings section from the file.
+                    return;
+                }
             }
             else
             {

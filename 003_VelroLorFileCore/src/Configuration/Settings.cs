@@ -1,4 +1,4 @@
-using VelroLor.Framework.Application;
+using EvtaBex.Framework.Application;
 
 namespace VelroLor.File.Core.Configuration
 {

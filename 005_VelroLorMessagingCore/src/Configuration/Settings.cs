@@ -1,5 +1,5 @@
 using System;
-using VelroLor.Framework.Application;
+using EvtaBex.Framework.Application;
 
 namespace VelroLor.Messaging.Core.Configuration
 {

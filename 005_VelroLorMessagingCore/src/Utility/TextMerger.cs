@@ -1,4 +1,4 @@
-using VelroLor.Framework.Text;
+using EvtaBex.Framework.Text;
 using VelroLor.Messaging.Core.Configuration;
 using System;
 using System.Collections.Generic;
