@@ -37,6 +37,22 @@ namespace ALDENOR.ImageGeoExif
                     if (latitudePropertyItem != null && latitudeRefPropertyItem != null &&
                         longitudePropertyItem != null && longitudeRefPropertyItem != null)
                     {
+                        // GDI+ hands rationals in the machine's byte order; libgdiplus (off Windows) hands them in the EXIF segment's own,
+                        // which the TIFF header after "Exif\0\0" names ("MM" or "II")
+                        string imageText = Encoding.ASCII.GetString(imageBytes);
+                        int tiffHeader = imageText.IndexOf("Exif\0\0", StringComparison.Ordinal) + 6;
+                        if (Environment.OSVersion.Platform != PlatformID.Win32NT && tiffHeader > 5 &&
+                            (string.CompareOrdinal(imageText, tiffHeader, "MM", 0, 2) == 0) == BitConverter.IsLittleEndian)
+                        {
+                            foreach (PropertyItem coordinatePropertyItem in new[] { latitudePropertyItem, longitudePropertyItem })
+                            {
+                                for (int offset = 0; offset + 4 <= coordinatePropertyItem.Value.Length; offset += 4)
+                                {
+                                    Array.Reverse(coordinatePropertyItem.Value, offset, 4);
+                                }
+                            }
+                        }
+
                         GeoLocation location = new GeoLocation()
                         {
                             Latitude = DetermineCoordinateValue(latitudePropertyItem, latitudeRefPropertyItem),
