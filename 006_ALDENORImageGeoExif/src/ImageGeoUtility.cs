@@ -39,10 +39,9 @@ namespace ALDENOR.ImageGeoExif
                     {
                         // GDI+ hands rationals in the machine's byte order; libgdiplus (off Windows) hands them in the EXIF segment's own,
                         // which the TIFF header after "Exif\0\0" names ("MM" or "II")
-                        string imageText = Encoding.ASCII.GetString(imageBytes);
+                        string imageText = Environment.OSVersion.Platform != PlatformID.Win32NT ? Encoding.ASCII.GetString(imageBytes) : string.Empty;
                         int tiffHeader = imageText.IndexOf("Exif\0\0", StringComparison.Ordinal) + 6;
-                        if (Environment.OSVersion.Platform != PlatformID.Win32NT && tiffHeader > 5 &&
-                            (string.CompareOrdinal(imageText, tiffHeader, "MM", 0, 2) == 0) == BitConverter.IsLittleEndian)
+                        if (tiffHeader > 5 && (string.CompareOrdinal(imageText, tiffHeader, "MM", 0, 2) == 0) == BitConverter.IsLittleEndian)
                         {
                             foreach (PropertyItem coordinatePropertyItem in new[] { latitudePropertyItem, longitudePropertyItem })
                             {
