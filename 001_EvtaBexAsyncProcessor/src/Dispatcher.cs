@@ -16,6 +16,7 @@ namespace EvtaBex.AsyncProcessor
         private readonly Timer _timer;
         private TimerMode _timerMode;
         private TimerMode _previousTimerMode;
+        private bool _disposing;
         private readonly global::EvtaBex.AsyncProcessor.Processor.AsyncProcessor _asyncProcessor;
 
         public Dispatcher()
@@ -62,8 +63,16 @@ namespace EvtaBex.AsyncProcessor
             }
             finally
             {
-                _timer.Interval = Settings.Current.TimerInterval*1000;
-                _timer.Start();
+                // Once Dispose has stopped the timer, it stays stopped.
+
+                lock (_timer)
+                {
+                    if (!_disposing)
+                    {
+                        _timer.Interval = Settings.Current.TimerInterval*1000;
+                        _timer.Start();
+                    }
+                }
             }
         }
 
@@ -129,7 +138,11 @@ namespace EvtaBex.AsyncProcessor
 
             try
             {
-                _timer.Stop();
+                lock (_timer)
+                {
+                    _disposing = true;
+                    _timer.Stop();
+                }
 
                 // Terminate the async processor.
 

@@ -79,6 +79,37 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void ProcessAsyncEntities_KeepsWorkRunning_ThatStartsAfterTheThreadPoolWasIdlePastTheHeartbeatTimeout()
+        {
+            var processor = Started();
+            Field("_heartbeat").SetValue(processor, DateTime.Now.AddHours(-1).Ticks);
+            processor.ProcessAsyncEntities();
+            var threadPool = (SmartThreadPool)Field("_threadPool").GetValue(processor);
+            threadPool.QueueWorkItem(Thread.Sleep, 1000, WorkItemPriority.Normal);
+            TestServers.WaitFor(() => threadPool.InUseThreads == 1 ? threadPool : null);
+
+            processor.ProcessAsyncEntities();
+
+            Assert.Same(threadPool, Field("_threadPool").GetValue(processor));
+        }
+
+        [Fact]
+        public void AssemblyService_LeavesAnAssemblyMissingFromTheProjectFolderToOtherResolveHandlers()
+        {
+            Assert.NotNull(AssemblyService.Current.ProjectAssembly);
+            ResolveEventHandler resolveFromTests = (sender, args) => args.Name.StartsWith("Backend.Tests.Plugins") ? typeof(AsyncProcessorTests).Assembly : null;
+            AppDomain.CurrentDomain.AssemblyResolve += resolveFromTests;
+            try
+            {
+                Assert.Same(typeof(AsyncProcessorTests).Assembly, Assembly.Load("Backend.Tests.Plugins"));
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.AssemblyResolve -= resolveFromTests;
+            }
+        }
+
+        [Fact]
         public void Terminate_WaitsForRunningWork_AndSavesTheFinalStatistics()
         {
             var processor = Started();

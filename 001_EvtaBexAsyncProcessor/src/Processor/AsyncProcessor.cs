@@ -127,6 +127,13 @@ namespace EvtaBex.AsyncProcessor.Processor
 
                     queuedEntities.AddRange(ResetThreadPool());
                 }
+
+                // An idle thread pool finishes no work: restart the heartbeat for the work queued below.
+
+                if (_threadPool.InUseThreads == 0)
+                {
+                    Interlocked.Exchange(ref _heartbeat, DateTime.Now.Ticks);
+                }
                 
                 // Check if over 50% of thread capacity left.
 
@@ -160,7 +167,7 @@ namespace EvtaBex.AsyncProcessor.Processor
             }
             catch(Exception exception)
             {
-                Log.Write("Error Processing entitites "+ exception.StackTrace);
+                Log.Write("Error Processing entitites "+ exception, LogEntryType.Error);
             }
         }
 
@@ -359,6 +366,7 @@ namespace EvtaBex.AsyncProcessor.Processor
                 if (final)
                 {
                     AsyncMachine.ProcessingEventCount = 0;
+                    AsyncMachine.StopTime = currentDateTime;
                 }
                 else
                 {

@@ -79,9 +79,9 @@ namespace EvtaBex.AsyncProcessor.ProjectEntityWrapper
             string referencedFile = Path.Combine(_projectDllFolderPath, new AssemblyName(args.Name).Name + ".dll");
             Log.Write(string.Format("Resolving '{0}'.", referencedFile));
 
-            // Load referenced assembly.
+            // Load referenced assembly; one not in the project folder is left to the runtime's other resolution paths.
 
-            return System.Reflection.Assembly.LoadFrom(referencedFile);
+            return File.Exists(referencedFile) ? System.Reflection.Assembly.LoadFrom(referencedFile) : null;
         }
 
         #endregion

@@ -143,7 +143,7 @@ namespace EvtaBex.AsyncProcessor.Repository {
             public static DataTable ExecuteStructuredTypeMembersSchemaQuery(string connectionString, string catalogName,
                                                                             string schemaName, string tableName,
                                                                             string columnName) {
-                return ExecuteSchemaQuery(connectionString, SqlClientMetaDataCollectionNames.Columns, catalogName,
+                return ExecuteSchemaQuery(connectionString, "StructuredTypeMembers", catalogName,
                                           schemaName,
                                           tableName, columnName);
             }
@@ -207,14 +207,14 @@ namespace EvtaBex.AsyncProcessor.Repository {
 
             public static DataTable ExecuteColumnSetColumnsSchemaQuery(string connectionString, string catalogName,
                                                                        string schemaName, string tableName) {
-                return ExecuteSchemaQuery(connectionString, SqlClientMetaDataCollectionNames.IndexColumns, catalogName,
+                return ExecuteSchemaQuery(connectionString, "ColumnSetColumns", catalogName,
                                           schemaName, tableName);
             }
 
             public static DataTable ExecuteAllColumnsSchemaQuery(string connectionString, string catalogName,
                                                                  string schemaName, string tableName,
                                                                  string columnName) {
-                return ExecuteSchemaQuery(connectionString, SqlClientMetaDataCollectionNames.Columns, catalogName,
+                return ExecuteSchemaQuery(connectionString, "AllColumns", catalogName,
                                           schemaName, tableName, columnName);
             }
 
