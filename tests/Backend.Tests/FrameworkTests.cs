@@ -30,11 +30,18 @@ namespace Backend.Tests
 
             protected override int GetKey1ForItem(Person item) => item.Id;
             protected override string GetKey2ForItem(Person item) => item.Email;
+
+            public void ChangeEmail(Person person, string email)
+            {
+                ChangeItemKey2(person, email);
+                person.Email = email;
+            }
         }
 
         [Theory]
         [InlineData(-1)] // never creates its dictionaries
         [InlineData(2)]  // creates them once past the threshold
+        [InlineData(1)]  // creates them inside the second key's add
         public void MultiKeyedCollection_FindsReplacesAndRemovesByEitherKey(int threshold)
         {
             var people = new People(threshold);
@@ -43,6 +50,7 @@ namespace Backend.Tests
 
             Assert.Equal(3, people.GetItemByKey2("P3@X.ORG").Id);
             Assert.Equal("p2@x.org", people.GetItemByKey1(2).Email);
+            Assert.Equal("p1@x.org", people.GetItemByKey1(1).Email);
             people[0] = new Person { Id = 10, Email = "ten@x.org" };
             Assert.True(people.ContainsKey1(10) && people.ContainsKey2("ten@x.org"));
             Assert.False(people.ContainsKey1(1) || people.ContainsKey2("p1@x.org"));
@@ -53,7 +61,23 @@ namespace Backend.Tests
             Assert.Throws<KeyNotFoundException>(() => people.GetItemByKey1(2));
             Assert.Throws<ArgumentException>(() => people.Add(new Person { Id = 3, Email = "new@x.org" }));
             Assert.Throws<ArgumentException>(() => people.Add(new Person { Id = 5, Email = "TEN@x.org" }));
+            Assert.False(people.ContainsKey1(5));
             Assert.Throws<ArgumentOutOfRangeException>(() => new People(-2));
+        }
+
+        [Fact]
+        public void MultiKeyedCollection_ChangesTheSecondKey_OfItemsWithOneKeyUnset()
+        {
+            var unnumbered = new Person { Email = "a@x.org" };
+            var unmailed = new Person { Id = 2 };
+            var people = new People(0) { unnumbered, unmailed };
+
+            people.ChangeEmail(unnumbered, "c@x.org");
+            people.ChangeEmail(unmailed, "b@x.org");
+
+            Assert.Same(unnumbered, people.GetItemByKey2("c@x.org"));
+            Assert.Same(unmailed, people.GetItemByKey2("b@x.org"));
+            Assert.False(people.ContainsKey2("a@x.org"));
         }
 
         private class KeyedPeople : KeyedCollection<int, Person>

@@ -231,8 +231,9 @@ namespace EvtaBex.Framework.DataStructures
             {
                 if (_dictionary2 == null || IsKeyNull(key2))
                     return Items.Contains(item);
-                else
-                    throw new ApplicationException("Dictionaries are out of sync.");
+
+                TItem secondItem;
+                return _dictionary2.TryGetValue(key2, out secondItem) && EqualityComparer<TItem>.Default.Equals(secondItem, item);
             }
 
             TItem firstItem;
@@ -240,7 +241,7 @@ namespace EvtaBex.Framework.DataStructures
             bool foundInDict1 = _dictionary1.TryGetValue(key1, out firstItem);
 
             TItem dictItem;
-            if (foundInDict1 && !_dictionary2.TryGetValue(key2, out dictItem))
+            if (foundInDict1 && !IsKeyNull(key2) && !_dictionary2.TryGetValue(key2, out dictItem))
                 throw new ApplicationException("Dictionaries are out of sync.");
 
             return foundInDict1 && EqualityComparer<TItem>.Default.Equals(firstItem, item);
@@ -368,7 +369,19 @@ namespace EvtaBex.Framework.DataStructures
             
             TKey2 key2 = GetKey2ForItem(item);
             if (!IsKeyNull(key2))
-                AddKey2(key2, item);
+            {
+                try
+                {
+                    AddKey2(key2, item);
+                }
+                catch
+                {
+                    // The item isn't added, so neither is its first key
+                    if (!IsKeyNull(key1))
+                        RemoveKey1(key1);
+                    throw;
+                }
+            }
 
             base.InsertItem(index, item);
         }
@@ -481,6 +494,12 @@ namespace EvtaBex.Framework.DataStructures
             if (_keyCount == _threshold)
             {
                 CreateDictionary();
+
+                // The item's first key may have been counted before the dictionaries existed
+                TKey1 key1 = GetKey1ForItem(item);
+                if (!IsKeyNull(key1))
+                    _dictionary1[key1] = item;
+
                 _dictionary2.Add(key, item);
                 return;
             }
