@@ -112,6 +112,16 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void MessagingService_SendsEveryMailOfConcurrentCalls()
+        {
+            var subject = "Batch " + Guid.NewGuid();
+
+            System.Threading.Tasks.Parallel.For(0, 3, index => Client<IMessagingService>("MessagingService").SendEmail(new MailMessage { RecipientCsv = "ann@example.com", Subject = subject, Body = "Mail " + index }));
+
+            TestServers.WaitFor(() => Directory.GetFiles(Path.Combine(TestServers.MailDirectory, "new")).Count(file => File.ReadAllText(file).Contains(subject)) == 3 ? subject : null);
+        }
+
+        [Fact]
         public void MessagingService_IsValidEmail()
         {
             var messaging = Client<IMessagingService>("MessagingService");

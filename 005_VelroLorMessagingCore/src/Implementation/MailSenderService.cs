@@ -5,6 +5,7 @@ using System.Net.Mail;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using VelroLor.Messaging.Core.Configuration;
 using VelroLor.Messaging.Core.Utility;
 
@@ -14,6 +15,7 @@ namespace VelroLor.Messaging.Core.Implementation
     {
         #region Fields
 
+        private static readonly object _currentLock = new object();
         private static MailSenderService _mailSenderService;
         private readonly SmtpClient _smtpClient;
         private readonly Queue<MailMessage> _mailQueue;
@@ -25,7 +27,13 @@ namespace VelroLor.Messaging.Core.Implementation
 
         public static MailSenderService Current
         {
-            get { return _mailSenderService ?? (_mailSenderService = new MailSenderService()); }
+            get
+            {
+                lock (_currentLock)
+                {
+                    return _mailSenderService ?? (_mailSenderService = new MailSenderService());
+                }
+            }
         }
 
         #endregion
@@ -55,11 +63,14 @@ namespace VelroLor.Messaging.Core.Implementation
             try
             {
                 var systemMailMessage = CreateMailMessage(mailMessage);
-                _mailQueue.Enqueue(systemMailMessage);
-                if (!_isSending)
+                lock (_mailQueue)
                 {
-                    SendAsync(systemMailMessage);
-                    _isSending = true;
+                    _mailQueue.Enqueue(systemMailMessage);
+                    if (!_isSending)
+                    {
+                        SendAsync(systemMailMessage);
+                        _isSending = true;
+                    }
                 }
             }
             catch (Exception exception)
@@ -107,7 +118,11 @@ namespace VelroLor.Messaging.Core.Implementation
         {
             try
             {
-                _smtpClient.SendAsync(systemMailMessage, Tuple.Create(systemMailMessage, DateTime.Now));
+                // Sent on the thread pool: Mono's SmtpClient.SendAsync refuses a new send until its own
+                // SendCompleted has returned, so the next queued message could not be started from there.
+                var state = Tuple.Create(systemMailMessage, DateTime.Now);
+                Task.Run(() => _smtpClient.Send(systemMailMessage)).ContinueWith(task =>
+                    SmtpClientSendCompleted(_smtpClient, new AsyncCompletedEventArgs(task.Exception?.InnerException, false, state)));
             }
             catch (Exception exception)
             {
@@ -150,14 +165,17 @@ namespace VelroLor.Messaging.Core.Implementation
                     e.Error);
             }
 
-            _mailQueue.Dequeue().Dispose();
-
-            if (_mailQueue.Any())
+            lock (_mailQueue)
             {
-                SendAsync(_mailQueue.Peek());
-                return;
+                _mailQueue.Dequeue().Dispose();
+
+                if (_mailQueue.Any())
+                {
+                    SendAsync(_mailQueue.Peek());
+                    return;
+                }
+                _isSending = false;
             }
-            _isSending = false;
         }
 
         private static string GetMediaType(string fileExtension)
