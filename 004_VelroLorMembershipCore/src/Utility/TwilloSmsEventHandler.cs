@@ -45,10 +45,14 @@ namespace VelroLor.Membership.Core.Utility
         {
             if (!string.IsNullOrWhiteSpace(Settings.Instance.TwilloSid))
             {
-                var client = new HttpClient();
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", BasicAuthToken);
-                var response = client.PostAsync(Url, GetBody(message)).Result;
-                response.EnsureSuccessStatusCode();
+                using (var client = new HttpClient())
+                {
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", BasicAuthToken);
+                    using (var response = client.PostAsync(Url, GetBody(message)).Result)
+                    {
+                        response.EnsureSuccessStatusCode();
+                    }
+                }
             }
         }
     }
