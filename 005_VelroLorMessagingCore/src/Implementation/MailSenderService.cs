@@ -49,7 +49,6 @@ namespace VelroLor.Messaging.Core.Implementation
             if (Settings.Current.SmtpPort != null) _smtpClient.Port = Settings.Current.SmtpPort.Value;
             if (!string.IsNullOrEmpty(Settings.Current.SmtpUserId) && !string.IsNullOrEmpty(Settings.Current.SmtpPassword))
                 _smtpClient.Credentials = new NetworkCredential(Settings.Current.SmtpUserId, Settings.Current.SmtpPassword);
-            _smtpClient.SendCompleted += SmtpClientSendCompleted;
             _mailQueue = new Queue<MailMessage>();
             _isSending = false;
         }
