@@ -62,6 +62,10 @@ namespace Backend.Tests
             Assert.Throws<ArgumentException>(() => people.Add(new Person { Id = 3, Email = "new@x.org" }));
             Assert.Throws<ArgumentException>(() => people.Add(new Person { Id = 5, Email = "TEN@x.org" }));
             Assert.False(people.ContainsKey1(5));
+            Assert.Throws<ArgumentException>(() => people[0] = new Person { Id = 11, Email = "p3@x.org" });
+            Assert.Throws<ArgumentException>(() => people[0] = new Person { Id = 10, Email = "P3@x.org" });
+            Assert.False(people.ContainsKey1(11));
+            Assert.Equal("ten@x.org", people.GetItemByKey1(10).Email);
             Assert.Throws<ArgumentOutOfRangeException>(() => new People(-2));
         }
 

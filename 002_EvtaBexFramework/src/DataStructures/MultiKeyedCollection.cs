@@ -443,7 +443,23 @@ namespace EvtaBex.Framework.DataStructures
             {
                 // Add the new key if it isn't null
                 if (!IsKeyNull(newKey2))
-                    AddKey2(newKey2, item);
+                {
+                    try
+                    {
+                        AddKey2(newKey2, item);
+                    }
+                    catch
+                    {
+                        // The item isn't set, so the first key goes back to the element it replaced
+                        if (!_comparer1.Equals(oldKey1, newKey1) && !IsKeyNull(newKey1))
+                            RemoveKey1(newKey1);
+                        if (!IsKeyNull(oldKey1) && _dictionary1 != null)
+                            _dictionary1[oldKey1] = Items[index];
+                        else if (!_comparer1.Equals(oldKey1, newKey1) && !IsKeyNull(oldKey1))
+                            _keyCount++;
+                        throw;
+                    }
+                }
 
                 // Remove the old key if it isn;t null
                 if (!IsKeyNull(oldKey2))
