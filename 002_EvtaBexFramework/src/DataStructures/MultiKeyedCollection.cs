@@ -451,11 +451,12 @@ namespace EvtaBex.Framework.DataStructures
                     catch
                     {
                         // The item isn't set, so the first key goes back to the element it replaced
-                        if (!_comparer1.Equals(oldKey1, newKey1) && !IsKeyNull(newKey1))
+                        bool key1Changed = !_comparer1.Equals(oldKey1, newKey1);
+                        if (key1Changed && !IsKeyNull(newKey1))
                             RemoveKey1(newKey1);
                         if (!IsKeyNull(oldKey1) && _dictionary1 != null)
                             _dictionary1[oldKey1] = Items[index];
-                        else if (!_comparer1.Equals(oldKey1, newKey1) && !IsKeyNull(oldKey1))
+                        else if (key1Changed && !IsKeyNull(oldKey1))
                             _keyCount++;
                         throw;
                     }
