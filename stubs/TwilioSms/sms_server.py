@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the Twilio SMS API, which cannot be reached from here.
 
-Takes the POST that VelroLor.Membership.Core's TwilloSmsEventHandler sends to
+Takes the POST that VelroLor.Membership.Core's TwilioSmsEventHandler sends to
 /2010-04-01/Accounts/{AccountSid}/Messages.json (Basic auth of the account sid and token,
 form fields From, To, Body), answers 201 with a message resource as the API does, and appends
 each message as one JSON line to the messages file, where a user or a test reads it.

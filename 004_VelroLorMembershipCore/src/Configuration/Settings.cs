@@ -25,10 +25,10 @@ namespace VelroLor.Membership.Core.Configuration
         public int PasswordMinimumLength { get; private set; }
         public bool PasswordRequireDigit { get; private set; }
         public bool PasswordRequireUppercase { get; private set; }
-        public string TwilloUrTemplate { get; private set; }
-        public string TwilloSid { get; private set; }
-        public string TwilloToken { get; private set; }
-        public string TwilloFromPhone { get; private set; }
+        public string TwilioUrlTemplate { get; private set; }
+        public string TwilioSid { get; private set; }
+        public string TwilioToken { get; private set; }
+        public string TwilioFromPhone { get; private set; }
 
         #endregion
 
@@ -41,10 +41,10 @@ namespace VelroLor.Membership.Core.Configuration
             PasswordMinimumLength = GetRequiredValue<int>("Membership.Password.MinimumLength");
             PasswordRequireDigit = GetRequiredValue<bool>("Membership.Password.RequireDigit");
             PasswordRequireUppercase = GetRequiredValue<bool>("Membership.Password.RequireUppercase");
-            TwilloUrTemplate = GetOptionalValue("Twillo.UrlTemplate");
-            TwilloSid = GetOptionalValue("Twillo.Sid");
-            TwilloToken = GetOptionalValue("Twillo.Token");
-            TwilloFromPhone = GetOptionalValue("Twillo.FromPhone");
+            TwilioUrlTemplate = GetOptionalValue("Twilio.UrlTemplate");
+            TwilioSid = GetOptionalValue("Twilio.Sid");
+            TwilioToken = GetOptionalValue("Twilio.Token");
+            TwilioFromPhone = GetOptionalValue("Twilio.FromPhone");
         }
 
         #endregion

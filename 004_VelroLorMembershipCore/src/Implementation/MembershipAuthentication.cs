@@ -10,7 +10,7 @@ namespace VelroLor.Membership.Core.Implementation
 {
     /// <summary>
     /// The membership operations behind the Authentication service: accounts per tenant in the membership database,
-    /// passwords kept to the configured rules, codes texted through Twillo.
+    /// passwords kept to the configured rules, codes texted through Twilio.
     /// </summary>
     public class MembershipAuthentication
     {
@@ -26,7 +26,7 @@ namespace VelroLor.Membership.Core.Implementation
         {
             _repository = new MembershipUserAccountRepository(Settings.Instance.ConnectionString);
             var applicationInformation = new ApplicationInformation { ApplicationName = Settings.Instance.ApplicationName };
-            _userAccountService = new UserAccountService(_repository, new TwilloSmsEventHandler(applicationInformation));
+            _userAccountService = new UserAccountService(_repository, new TwilioSmsEventHandler(applicationInformation));
         }
 
         #endregion

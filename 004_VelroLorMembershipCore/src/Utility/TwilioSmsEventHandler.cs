@@ -8,16 +8,16 @@ using System.Text;
 
 namespace VelroLor.Membership.Core.Utility
 {
-    public class TwilloSmsEventHandler : SmsEventHandler
+    public class TwilioSmsEventHandler : SmsEventHandler
     {
         #region Properties
 
-        private string Url => string.Format(Settings.Instance.TwilloUrTemplate, Settings.Instance.TwilloSid);
+        private string Url => string.Format(Settings.Instance.TwilioUrlTemplate, Settings.Instance.TwilioSid);
         private string BasicAuthToken
         {
             get
             {
-                var pair = $"{Settings.Instance.TwilloSid}:{Settings.Instance.TwilloToken}";
+                var pair = $"{Settings.Instance.TwilioSid}:{Settings.Instance.TwilioToken}";
                 var bytes = Encoding.UTF8.GetBytes(pair);
                 var pair64 = Convert.ToBase64String(bytes);
                 return pair64;
@@ -25,7 +25,7 @@ namespace VelroLor.Membership.Core.Utility
         }
         #endregion
 
-        public TwilloSmsEventHandler(ApplicationInformation appInfo) : base(new SmsMessageFormatter(appInfo))
+        public TwilioSmsEventHandler(ApplicationInformation appInfo) : base(new SmsMessageFormatter(appInfo))
         {
         }
         #region Methods
@@ -34,7 +34,7 @@ namespace VelroLor.Membership.Core.Utility
         {
             var pairs = new[]
             {
-                new KeyValuePair<string, string>("From", Settings.Instance.TwilloFromPhone),
+                new KeyValuePair<string, string>("From", Settings.Instance.TwilioFromPhone),
                 new KeyValuePair<string, string>("To", msg.To),
                 new KeyValuePair<string, string>("Body", msg.Body)
             };
@@ -43,7 +43,7 @@ namespace VelroLor.Membership.Core.Utility
 
         protected override void SendSms(Message message)
         {
-            if (!string.IsNullOrWhiteSpace(Settings.Instance.TwilloSid))
+            if (!string.IsNullOrWhiteSpace(Settings.Instance.TwilioSid))
             {
                 using (var client = new HttpClient())
                 {
