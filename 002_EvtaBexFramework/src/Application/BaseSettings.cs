@@ -41,7 +41,7 @@ namespace EvtaBex.Framework.Application
         /// <summary>
         /// Gets the keys of all appSettings.
         /// </summary>
-        public IEnumerable<string> GetConfugurationKeys()
+        public IEnumerable<string> GetConfigurationKeys()
         {
             return Configuration.AppSettings.Settings.AllKeys;
         }

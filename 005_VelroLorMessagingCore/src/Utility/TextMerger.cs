@@ -25,7 +25,7 @@ namespace VelroLor.Messaging.Core.Utility
             {
                 if (text == null) return null;
                 var tags =
-                    Settings.Current.GetConfugurationKeys().Where(key => key.StartsWith(MailMergePrefix)).ToDictionary(confugurationKey => confugurationKey.Remove(0, MailMergePrefix.Length), confugurationKey => Settings.Current.GetRequiredValue(confugurationKey));
+                    Settings.Current.GetConfigurationKeys().Where(key => key.StartsWith(MailMergePrefix)).ToDictionary(configurationKey => configurationKey.Remove(0, MailMergePrefix.Length), configurationKey => Settings.Current.GetRequiredValue(configurationKey));
                 return StringMarker.Replace(text, tags);
             }
             catch (Exception e)
