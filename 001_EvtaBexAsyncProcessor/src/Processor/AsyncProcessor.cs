@@ -199,7 +199,7 @@ namespace EvtaBex.AsyncProcessor.Processor
             {
                 // Set status to 'Re-Queued' and save.
 
-                asyncEntity.Status = 3;
+                asyncEntity.Status = (int)AsyncStatus.Pending;
                 asyncEntity.Save();
             }
 
@@ -230,7 +230,7 @@ namespace EvtaBex.AsyncProcessor.Processor
 
                 // Set the status to 'Complete'.
 
-                asyncEntity.Status = 1;
+                asyncEntity.Status = (int)AsyncStatus.Complete;
 
                 // Increment the number of completed events.
 
@@ -255,7 +255,7 @@ namespace EvtaBex.AsyncProcessor.Processor
             {
                 // Set the status to 'Error'.
 
-                asyncEntity.Status = 2;
+                asyncEntity.Status = (int)AsyncStatus.Error;
 
                 // Increment the number of events with errors.
 
