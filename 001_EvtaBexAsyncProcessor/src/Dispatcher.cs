@@ -93,15 +93,15 @@ namespace EvtaBex.AsyncProcessor
                 nextInterval += TimeSpan.FromDays(1.0);
             }
 
-            int nextIntervalMinutes = Convert.ToInt32(nextInterval.TotalMilliseconds);
+            int nextIntervalMilliseconds = Convert.ToInt32(nextInterval.TotalMilliseconds);
             int timerIntervalMilliseconds = Settings.Current.TimerInterval*1000;
 
-            if (nextIntervalMinutes < timerIntervalMilliseconds)
+            if (nextIntervalMilliseconds < timerIntervalMilliseconds)
             {
                 // Return time interval as milliseconds to next run.
 
                 _timerMode = TimerMode.RunAtTime;
-                return nextIntervalMinutes;
+                return nextIntervalMilliseconds;
             }
 
             _timerMode = TimerMode.Polling;
