@@ -52,13 +52,11 @@ namespace ALDENOR.ImageGeoExif
                             }
                         }
 
-                        GeoLocation location = new GeoLocation()
+                        return new GeoLocation()
                         {
                             Latitude = DetermineCoordinateValue(latitudePropertyItem, latitudeRefPropertyItem),
                             Longitude = DetermineCoordinateValue(longitudePropertyItem, longitudeRefPropertyItem)
                         };
-
-                        return location;
                     }
                 }
             }

@@ -23,10 +23,8 @@ namespace ALDENOR.Imaging
 					{
 						using (MemoryStream resultStream = new MemoryStream())
 						{
-							ImageFormat imageFormat = DetermineImageFormat(source);
-							target.Save(resultStream, imageFormat);
-							byte[] resultBuffer = resultStream.ToArray();
-							return Convert.ToBase64String(resultBuffer);
+							target.Save(resultStream, DetermineImageFormat(source));
+							return Convert.ToBase64String(resultStream.ToArray());
 						}
 					}
 				}

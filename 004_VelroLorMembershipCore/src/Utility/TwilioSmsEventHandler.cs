@@ -19,8 +19,7 @@ namespace VelroLor.Membership.Core.Utility
             {
                 var pair = $"{Settings.Instance.TwilioSid}:{Settings.Instance.TwilioToken}";
                 var bytes = Encoding.UTF8.GetBytes(pair);
-                var pair64 = Convert.ToBase64String(bytes);
-                return pair64;
+                return Convert.ToBase64String(bytes);
             }
         }
         #endregion
